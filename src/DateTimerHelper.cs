@@ -27,9 +27,8 @@ namespace com.alrato.zalrilor.FrameWork
         /// </summary>
         /// <returns>返回可能的最小日期值</returns>
         public static DateTime getDbMinDate() {
-            // 1753-01-01 is the lower bound of the SQL Server datetime type. Note that this
-            // returns 12:00 noon, not midnight.
-            return Convert.ToDateTime("1753-01-01 12:00:00");
+            // 1753-01-01 is the lower bound of the SQL Server datetime type.
+            return Convert.ToDateTime("1753-01-01 00:00:00");
         }
 
 		/// <summary>
