@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages=(mono-complete mariadb-server)
+packages=(mono-complete mariadb-server python3)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 if [ ${#missing[@]} -gt 0 ]; then
@@ -16,5 +16,12 @@ mysqladmin ping >/dev/null 2>&1 || service mariadb start
 mysql -e "CREATE DATABASE IF NOT EXISTS backend_test CHARACTER SET utf8mb4;
   CREATE USER IF NOT EXISTS 'backend'@'127.0.0.1' IDENTIFIED BY 'backend';
   GRANT ALL ON backend_test.* TO 'backend'@'127.0.0.1';"
+
+# The SQL Server stand-in for DataAccess (stubs/tds_server.py), on the address that "ConnectString" names.
+work=$(mktemp -d)
+python3 stubs/tds_server.py --port 14330 --db "$work/backend.sqlite3" &
+tds=$!
+trap 'kill $tds 2>/dev/null; rm -rf "$work"' EXIT
+for _ in $(seq 50); do (echo >/dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 0.2; done
 
 dotnet test tests/FrameWork.Tests.csproj
