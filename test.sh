@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages=(mono-complete mariadb-server python3)
+packages=(mono-complete mono-fastcgi-server4 nginx mariadb-server python3 curl)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 if [ ${#missing[@]} -gt 0 ]; then
@@ -21,7 +21,12 @@ mysql -e "CREATE DATABASE IF NOT EXISTS backend_test CHARACTER SET utf8mb4;
 work=$(mktemp -d)
 python3 stubs/tds_server.py --port 14330 --db "$work/backend.sqlite3" &
 tds=$!
-trap 'kill $tds 2>/dev/null; rm -rf "$work"' EXIT
+# The example site with the logging API stand-in, for SafetyCheck as a site runs it.
+export EXAMPLE_REPORTS="$work/reports.log"
+REPORTS="$EXAMPLE_REPORTS" example/run.sh > "$work/example.log" 2>&1 &
+site=$!
+trap 'kill $tds $site 2>/dev/null; wait; rm -rf "$work"' EXIT
 for _ in $(seq 50); do (echo >/dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 0.2; done
+for _ in $(seq 120); do curl -sf -o /dev/null http://127.0.0.1:8090/Default.aspx && break; sleep 1; done
 
 dotnet test tests/FrameWork.Tests.csproj
