@@ -278,7 +278,7 @@ def read_param(r):
 class Connection(socketserver.BaseRequestHandler):
     def setup(self):
         self.db = sqlite3.connect(self.server.db_path, timeout=30, isolation_level=None,
-                                  detect_types=sqlite3.PARSE_DECLTYPES, check_same_thread=False)
+                                  detect_types=sqlite3.PARSE_DECLTYPES)
         self.db.create_function("GETDATE", 0, getdate)
         self.transaction = 0
 
