@@ -33,11 +33,11 @@ namespace com.alrato.zalrilor.FrameWork
 		/// </summary>
 		~DataAccess()
 		{
-            // Throwing from a finalizer runs on the finalizer thread, and under .NET 4 an
-            // unhandled exception there ends the process.
+            // The finalizer thread must not throw: under .NET 4 an unhandled exception there ends
+            // the process, so an abandoned transaction is only traced.
             if (_transaction)
             {
-                throw new Exception("有尚未提交或回滚的事务。请检查");
+                System.Diagnostics.Trace.TraceError("有尚未提交或回滚的事务。请检查");
             }
 		}
 		/// <summary>
@@ -52,6 +52,7 @@ namespace com.alrato.zalrilor.FrameWork
 			set
 			{
 				_connectstring=value;
+				_connection.ConnectionString=_connectstring;
 			}
 		}
 		/// <summary>
@@ -231,8 +232,8 @@ namespace com.alrato.zalrilor.FrameWork
         /// <param name="dataset"></param>
         public void FillDataSet(SqlCommand command,DataSet dataset)
         {
-            // FillDataSet opens the connection itself; unlike the other methods, it does not close
-            // it if Fill throws.
+            // FillDataSet opens the connection itself and, outside a transaction, closes it even
+            // if Fill throws.
             command.Connection=_connection;
             SqlDataAdapter adapter =new SqlDataAdapter(command);
             if (_transaction)
@@ -240,10 +241,16 @@ namespace com.alrato.zalrilor.FrameWork
                 command.Transaction = _sqltransaction;
             }
             Connect();
-            adapter.Fill(dataset);
-            if(!_transaction)
+            try
             {
-                DisConnect();
+                adapter.Fill(dataset);
+            }
+            finally
+            {
+                if(!_transaction)
+                {
+                    DisConnect();
+                }
             }
         }
 	
@@ -261,10 +268,16 @@ namespace com.alrato.zalrilor.FrameWork
             {
                 command.Transaction = _sqltransaction;
             }
-            adapter.Fill(table);
-            if(!_transaction)
+            try
             {
-                DisConnect();
+                adapter.Fill(table);
+            }
+            finally
+            {
+                if(!_transaction)
+                {
+                    DisConnect();
+                }
             }
         }
 
@@ -286,14 +299,14 @@ namespace com.alrato.zalrilor.FrameWork
         /// <param name="srcTable"></param>
         public void FillDataSet(SqlCommand command,DataSet dataset,string srcTable)
         {
-            // srcTable must already exist in the DataSet, or a null table is passed on.
-            FillDataSet(command,dataset.Tables[srcTable]);
+            // A srcTable that the DataSet does not hold yet is added to it.
+            FillDataSet(command,dataset.Tables[srcTable] ?? dataset.Tables.Add(srcTable));
         }
 	
         public void FillDataSet(string sql,DataSet dataset,string srcTable)
         {
             SqlCommand command = new SqlCommand(sql);
-            FillDataSet(command,dataset.Tables[srcTable]);
+            FillDataSet(command,dataset.Tables[srcTable] ?? dataset.Tables.Add(srcTable));
         }
         /// <summary>
         /// 开始事务，设置事务级
@@ -359,12 +372,13 @@ namespace com.alrato.zalrilor.FrameWork
 			
             try
             {
-                // The reader is not closed here; DisConnect closes the connection under it, but
-                // inside a transaction it stays open and blocks the next command.
-                SqlDataReader reader=ExecuteReader(command);
-                if(reader.Read())
+                // The reader is closed here, so inside a transaction it does not block the next command.
+                using (SqlDataReader reader=ExecuteReader(command))
                 {
-                    return reader.GetInt16(0);
+                    if(reader.Read())
+                    {
+                        return reader.GetInt16(0);
+                    }
                 }
             }
             finally

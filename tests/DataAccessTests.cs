@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Reflection;
 using Xunit;
 using com.alrato.zalrilor.FrameWork;
 
@@ -63,6 +64,12 @@ namespace com.alrato.zalrilor.FrameWork.Tests
             _db.Commit();
             Assert.Equal(1, Count());
             Assert.Equal(ConnectionState.Closed, _db.Connection.State);
+
+            // An instance left with its transaction open must not throw when it is finalized.
+            DataAccess abandoned = new DataAccess();
+            abandoned.BeginTransaction();
+            typeof(DataAccess).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(abandoned, null);
+            abandoned.Rollback();
         }
 
         [Fact]
@@ -70,6 +77,12 @@ namespace com.alrato.zalrilor.FrameWork.Tests
         {
             Assert.Equal(100, _db.GetColumnLength("notes", "title"));
             Assert.Equal(-1, _db.GetColumnLength("notes", "missing"));
+
+            // Inside a transaction its reader is closed before the next command.
+            _db.BeginTransaction();
+            Assert.Equal(100, _db.GetColumnLength("notes", "title"));
+            Assert.Equal(1, _db.ExecuteNonQuery("INSERT INTO notes (id, title) VALUES (1, 'x')"));
+            _db.Commit();
         }
 
         [Fact]
