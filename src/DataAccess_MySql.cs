@@ -36,11 +36,11 @@ namespace com.alrato.zalrilor.FrameWork
         /// </summary>
         ~DataAccess_MySql()
         {
-            // Throwing from a finalizer runs on the finalizer thread, and under .NET 4 an
-            // unhandled exception there ends the process.
+            // The finalizer thread must not throw: under .NET 4 an unhandled exception there ends
+            // the process, so an abandoned transaction is only traced.
             if (_transaction)
             {
-                throw new Exception("有尚未提交或回滚的事务。请检查");
+                System.Diagnostics.Trace.TraceError("有尚未提交或回滚的事务。请检查");
             }
         }
         /// <summary>
@@ -55,6 +55,7 @@ namespace com.alrato.zalrilor.FrameWork
             set
             {
                 _connectstring = value;
+                _connection.ConnectionString = _connectstring;
             }
         }
 
@@ -285,12 +286,18 @@ namespace com.alrato.zalrilor.FrameWork
             {
                 command.Transaction = _sqltransaction;
             }
-            // Opens the connection itself; if Fill throws, the connection is not closed here.
+            // Opens the connection itself and, outside a transaction, closes it even if Fill throws.
             Connect();
-            adapter.Fill(dataset);
-            if (!_transaction)
+            try
             {
-                DisConnect();
+                adapter.Fill(dataset);
+            }
+            finally
+            {
+                if (!_transaction)
+                {
+                    DisConnect();
+                }
             }
         }
 
@@ -310,10 +317,16 @@ namespace com.alrato.zalrilor.FrameWork
             {
                 command.Transaction = _sqltransaction;
             }
-            adapter.Fill(table);
-            if (!_transaction)
+            try
             {
-                DisConnect();
+                adapter.Fill(table);
+            }
+            finally
+            {
+                if (!_transaction)
+                {
+                    DisConnect();
+                }
             }
         }
 
@@ -338,8 +351,8 @@ namespace com.alrato.zalrilor.FrameWork
         public void FillDataSet(MySqlCommand command, DataSet dataset, string srcTable)
         {
             
-            // srcTable must already exist in the DataSet, or a null table is passed on.
-            FillDataSet(command, dataset.Tables[srcTable]);
+            // A srcTable that the DataSet does not hold yet is added to it.
+            FillDataSet(command, dataset.Tables[srcTable] ?? dataset.Tables.Add(srcTable));
             
         }
 
@@ -347,7 +360,7 @@ namespace com.alrato.zalrilor.FrameWork
         {
             
             MySqlCommand command = new MySqlCommand(sql);
-            FillDataSet(command, dataset.Tables[srcTable]);
+            FillDataSet(command, dataset.Tables[srcTable] ?? dataset.Tables.Add(srcTable));
             
         }
 
@@ -403,9 +416,9 @@ namespace com.alrato.zalrilor.FrameWork
         /// <returns></returns>
         public short GetColumnLength(string table, string column)
         {
-            // The query is the SQL Server catalog query with the same tables, "top 1" and @
-            // parameters. The reader is not closed here.
-            string strSql = @"select top 1 a.length from syscolumns as a inner join sysobjects as b on a.id = b.id where a.name = @column and b.name = @table";
+            // The declared character length, read from MySQL's catalog for the current database.
+            // The reader is closed here, so inside a transaction it does not block the next command.
+            string strSql = @"select CHARACTER_MAXIMUM_LENGTH from information_schema.COLUMNS where TABLE_SCHEMA = DATABASE() and COLUMN_NAME = @column and TABLE_NAME = @table limit 1";
             MySqlCommand command = new MySqlCommand(strSql);
             command.Parameters.Add("@column", MySqlDbType.String, 50);
             command.Parameters["@column"].Value = column;
@@ -414,10 +427,12 @@ namespace com.alrato.zalrilor.FrameWork
 
             try
             {
-                MySqlDataReader reader = ExecuteReader(command);
-                if (reader.Read())
+                using (MySqlDataReader reader = ExecuteReader(command))
                 {
-                    return reader.GetInt16(0);
+                    if (reader.Read())
+                    {
+                        return reader.GetInt16(0);
+                    }
                 }
             }
             finally

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Reflection;
 using MySql.Data.MySqlClient;
 using Xunit;
 using com.alrato.zalrilor.FrameWork;
@@ -60,6 +61,19 @@ namespace com.alrato.zalrilor.FrameWork.Tests
             _db.Commit();
             Assert.Equal(1, Count());
             Assert.Equal(ConnectionState.Closed, _db.Connection.State);
+
+            // An instance left with its transaction open must not throw when it is finalized.
+            DataAccess_MySql abandoned = new DataAccess_MySql();
+            abandoned.BeginTransaction();
+            typeof(DataAccess_MySql).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(abandoned, null);
+            abandoned.Rollback();
+        }
+
+        [Fact]
+        public void GetColumnLengthGivesCharactersAndMinusOneForAMissingColumn()
+        {
+            Assert.Equal(50, _db.GetColumnLength("notes", "title"));
+            Assert.Equal(-1, _db.GetColumnLength("notes", "missing"));
         }
 
         [Fact]
