@@ -71,10 +71,10 @@ namespace com.alrato.zalrilor.FrameWork
 
         /// <summary>
         /// Turns form-encoded spaces ("+" and "%20") into real spaces so keyword patterns that
-        /// contain spaces still match. A null input throws here.
+        /// contain spaces still match. A null input, such as a missing User-Agent, gives "".
         /// </summary>
         private static string ReplaceText(string  sinput ){
-            string _result = sinput.Replace("+", " ");
+            string _result = (sinput ?? "").Replace("+", " ");
             _result = _result.Replace("%20", " ");
             return _result;
         }
@@ -169,12 +169,12 @@ namespace com.alrato.zalrilor.FrameWork
             string _deleteMultiSpace = RegularExpressionsHelper.InLineAndRemoveMultiSpace(sinput);
 
             // The two keyword lists are read as regex fragments and joined with "|". An empty or
-            // missing list adds an empty alternative, which matches any input.
+            // missing list is left out, since an empty alternative would match any input first.
             string _sql_keywords = INITools.GetIniKeyValue("System", "dangerous_sql_keywords");
             string _html_keywords = INITools.GetIniKeyValue("System", "dangerous_html_keywords");
 
             //关键字还可以被拆分成多个（危险操作关键字库、文件上传关键字库）
-            string _keywords = string.Format("{0}|{1}", _sql_keywords, _html_keywords);
+            string _keywords = string.Join("|", new[] { _sql_keywords, _html_keywords }.Where(k => k != ""));
             Regex _rg = new Regex(_keywords, RegexOptions.IgnoreCase);
             if (_rg.IsMatch(_deleteMultiSpace))
             {

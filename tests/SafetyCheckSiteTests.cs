@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -68,6 +69,11 @@ namespace com.alrato.zalrilor.FrameWork.Tests
 
             // A clean request is served and reports nothing: the next report recorded is the next hit's.
             Assert.Equal(HttpStatusCode.OK, Send("page=2", "q=hello+world", "theme=dark"));
+            // So is one without a User-Agent header.
+            using (HttpWebResponse response = (HttpWebResponse)WebRequest.Create(Site + "?page=2").GetResponse())
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            }
             Assert.Equal(HttpStatusCode.Forbidden, Send("page=2", "q=hello", "theme=exec"));
             string[] reports = WaitForReports(before + 4);
             Assert.Equal(before + 4, reports.Length);
@@ -78,6 +84,20 @@ namespace com.alrato.zalrilor.FrameWork.Tests
             Assert.Contains("\"keyword\": \"<script\"", all);
             Assert.Contains("\"keyword\": \"drop\"", all);
             Assert.Contains("\"fromUserAgent\": \"site-test\"", all);
+
+            // With one keyword list left empty in the site's Config.ini, the other still finds its keywords.
+            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "example", "Config.ini");
+            string original = File.ReadAllText(config);
+            try
+            {
+                File.WriteAllText(config, Regex.Replace(original, "(?m)^dangerous_html_keywords=.*$", "dangerous_html_keywords="));
+                Assert.Equal(HttpStatusCode.Forbidden, Send("id=1%20union%20select%201", "q=hello", "theme=dark"));
+            }
+            finally
+            {
+                File.WriteAllText(config, original);
+            }
+            Assert.Equal(before + 5, WaitForReports(before + 5).Length);
         }
     }
 }
