@@ -30,10 +30,10 @@ namespace com.alrato.zalrilor.FrameWork
                 byte[] temp = new byte[count];
                 ms.Seek(0, SeekOrigin.Begin);
                 ms.Read(temp, 0, count);
-                // Must decode with the same UTF-16 encoding the writer used; Trim also drops any
-                // leading byte-order mark character.
+                // Must decode with the same UTF-16 encoding the writer used; the byte-order mark
+                // that the writer puts first is not white space to Trim, so it is trimmed by name.
                 UnicodeEncoding ucode = new UnicodeEncoding();
-                string returnValue = ucode.GetString(temp).Trim();
+                string returnValue = ucode.GetString(temp).Trim().Trim('\uFEFF');
                 return returnValue;
             }
             finally

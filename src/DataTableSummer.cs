@@ -70,10 +70,9 @@ namespace com.alrato.zalrilor.FrameWork {
             {
                 foreach (string colName in sumColumns)
                 {
-                    // The group value is put into the filter inside single quotes unescaped, so a
-                    // value containing a quote breaks the expression. SUM over no rows gives
-                    // DBNull.
-                    dr[colName] = _tables[0].Compute(String.Format("SUM({0})", colName), String.Format("{0}='{1}'", groupBy, dr[groupBy]));
+                    // The group value is put into the filter inside single quotes, with its own quotes
+                    // doubled. SUM over no rows gives DBNull.
+                    dr[colName] = _tables[0].Compute(String.Format("SUM({0})", colName), String.Format("{0}='{1}'", groupBy, dr[groupBy].ToString().Replace("'", "''")));
                 }
             }
             return results;
@@ -82,17 +81,18 @@ namespace com.alrato.zalrilor.FrameWork {
         /* 合并集合里面的数据表，按groupBy字段分组 */
         public DataTable Group(string groupBy) 
         {
-            // Merge changes the first table in place, so calling Group or Sum twice merges the
-            // other tables again and counts their rows twice.
+            // Merge changes the first table in place; the merged tables then leave the list, so a
+            // second Group or Sum does not merge them again.
             DataTable results = _tables[0].Clone();
             for (int i = 1; i < _tables.Count; i++) {  //合并集合里面的数据表的数据
                 _tables[0].Merge(_tables[i]);
             }
+            _tables.RemoveRange(1, _tables.Count - 1);
 
             foreach (DataRow sourceRow in _tables[0].Rows) {
                 // Keeps only the first row of each distinct group value; later rows with the same
                 // value are skipped.
-                bool found = results.Select(String.Format("{0}='{1}'", groupBy, sourceRow[groupBy])).Length != 0;
+                bool found = results.Select(String.Format("{0}='{1}'", groupBy, sourceRow[groupBy].ToString().Replace("'", "''"))).Length != 0;
                 if (found) {
                     continue;
                 }
@@ -124,6 +124,7 @@ namespace com.alrato.zalrilor.FrameWork {
             for (int i = 1; i < _tables.Count; i++) {
                 _tables[0].Merge(_tables[i]);
             }
+            _tables.RemoveRange(1, _tables.Count - 1);
             foreach (DataRow sourceRow in _tables[0].Rows) {
                 bool found = results.Select(GroupBy(sourceRow)).Length != 0;
                 if (found) {

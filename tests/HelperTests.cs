@@ -33,11 +33,12 @@ namespace com.alrato.zalrilor.FrameWork.Tests
         [Fact]
         public void SumByColumnAddsUpBothTablesPerGroup()
         {
-            DataTableSummer summer = new DataTableSummer(Sales("A", 1, "B", 2), Sales("A", 10));
+            DataTableSummer summer = new DataTableSummer(Sales("A", 1, "B", 2, "O'Hara", 5), Sales("A", 10, "O'Hara", 1));
             DataTable result = summer.Sum("Unit", "Amount");
-            Assert.Equal(2, result.Rows.Count);
+            Assert.Equal(3, result.Rows.Count);
             Assert.Equal(11, result.Select("Unit='A'")[0]["Amount"]);
             Assert.Equal(2, result.Select("Unit='B'")[0]["Amount"]);
+            Assert.Equal(6, result.Select("Unit='O''Hara'")[0]["Amount"]);
         }
 
         [Fact]
