@@ -102,7 +102,7 @@ namespace com.alrato.zalrilor.FrameWork
             _connection.Close();				
         }
         /// <summary>
-        /// DataRdare方式访问数据
+        /// DataReader方式访问数据
         /// </summary>
         /// <param name="command">执行命令</param>
         public SqlDataReader ExecuteReader(SqlCommand command)
@@ -123,7 +123,7 @@ namespace com.alrato.zalrilor.FrameWork
         }
 	
         /// <summary>
-        /// DataSeader方式
+        /// DataReader方式
         /// </summary>
         /// <param name="sql">SQL语句</param>
         /// <param name="parameters">参数集合</param>

@@ -117,7 +117,7 @@ namespace com.alrato.zalrilor.FrameWork
             }
         }
         /// <summary>
-        /// DataRdare方式访问数据
+        /// DataReader方式访问数据
         /// </summary>
         /// <param name="command">执行命令</param>
         public MySqlDataReader ExecuteReader(MySqlCommand command)
@@ -158,7 +158,7 @@ namespace com.alrato.zalrilor.FrameWork
             return command.ExecuteReader(behavior);
         }
         /// <summary>
-        /// DataSeader方式
+        /// DataReader方式
         /// </summary>
         /// <param name="sql">SQL语句</param>
         /// <param name="parameters">参数集合</param>
