@@ -137,7 +137,6 @@ namespace com.alrato.zalrilor.FrameWork
         /// <returns></returns>
         private static string GetCookiesString()
         {
-            string _cookiesvalue = "";
             List<string> _cook=new List<string>();
             // Each cookie becomes "name=value", joined with "&". With no cookies the result is an
             // empty string, which the scan then skips.
@@ -145,8 +144,7 @@ namespace com.alrato.zalrilor.FrameWork
             {
                 _cook.Add(string.Format("{0}={1}", _key,HttpContext.Current.Request.Cookies[_key].Value));
             }
-            _cookiesvalue = String.Join("&", _cook);
-            return _cookiesvalue;
+            return String.Join("&", _cook);
         }
 
         private delegate void deleSendDangerous(string apiurl, string postdata);
@@ -155,7 +153,7 @@ namespace com.alrato.zalrilor.FrameWork
         /// </summary>
         private static void SendDangerous(string apiurl, string postdata)
         {
-            string _result = Utils.GetPageContent(apiurl, postdata,"utf-8","POST", true);
+            Utils.GetPageContent(apiurl, postdata,"utf-8","POST", true);
         }
 
         /// <summary>
@@ -196,7 +194,6 @@ namespace com.alrato.zalrilor.FrameWork
             // Builds the string to hash: every property except sign as "name=value", null treated
             // as "", sorted by ordinal order, joined with "&", then "|||" and the secret key
             // appended.
-            string _signaSrc = "";
             string _secrectkey = INITools.GetIniKeyValue("System", "DangerousOperateLog_API_Key");
 
             List<string> _parmterlist = new List<string>();
@@ -212,8 +209,7 @@ namespace com.alrato.zalrilor.FrameWork
             // Ordinal sorting keeps the order independent of culture, so the receiver can rebuild
             // the same string. Upper-case names sort before lower-case ones.
             var reqList = _parmterlist.OrderBy(s => s, StringComparer.Ordinal).ToArray();
-            _signaSrc = string.Join("&", reqList) + "|||" + _secrectkey;
-            return _signaSrc;
+            return string.Join("&", reqList) + "|||" + _secrectkey;
         }
 
         /// <summary>
@@ -225,7 +221,6 @@ namespace com.alrato.zalrilor.FrameWork
             // Builds the POST body from the same properties, sign included, each value UTF-8
             // URL-encoded and sorted the same way. Every property must be non-null here or
             // ToString throws.
-            string _postSrc = "";
             List<string> _parmterlist = new List<string>();
             PropertyInfo[] pps = api_dangerous_operate.GetType().GetProperties();
 
@@ -238,8 +233,7 @@ namespace com.alrato.zalrilor.FrameWork
             }
 
             var reqList = _parmterlist.OrderBy(s => s, StringComparer.Ordinal).ToArray();
-            _postSrc = string.Join("&", reqList);
-            return _postSrc;
+            return string.Join("&", reqList);
         }
 
     }

@@ -33,8 +33,7 @@ namespace com.alrato.zalrilor.FrameWork
                 // Must decode with the same UTF-16 encoding the writer used; the byte-order mark
                 // that the writer puts first is not white space to Trim, so it is trimmed by name.
                 UnicodeEncoding ucode = new UnicodeEncoding();
-                string returnValue = ucode.GetString(temp).Trim().Trim('\uFEFF');
-                return returnValue;
+                return ucode.GetString(temp).Trim().Trim('\uFEFF');
             }
             finally
             {
